@@ -138,7 +138,7 @@ namespace GalsaNia
                     if(string.IsNullOrWhiteSpace(baseUri))
                         return relUri;
                     if(relUri == "https://")
-                        return new UriBuilder(baseUri) { Scheme = "https" }.Uri.AbsoluteUri;
+                        return new UriBuilder(baseUri) { Scheme = "https", Port = -1 }.Uri.AbsoluteUri;
                     var uri = new Uri(relUri, UriKind.RelativeOrAbsolute);
                     if (uri.IsAbsoluteUri)
                         return relUri;
