@@ -26,9 +26,9 @@ PROGRAM = os.path.join(HERE, "..", "src", "bin", "Release", "net48", "Program.ex
 
 def trust():
     """Makes the certificate when there is none and has Mono trust it."""
-    if not os.path.exists(CERT):
+    if not os.path.exists(CERT):  # a subject of its own: cert-sync drops an earlier one with the same subject
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-keyout", KEY, "-out", CERT, "-subj", "/CN=" + HOSTS[1],
+                        "-keyout", KEY, "-out", CERT, "-subj", "/CN=%s/serialNumber=%s" % (HOSTS[1], os.urandom(8).hex()),
                         "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in HOSTS)],
                        check=True, capture_output=True)
     subprocess.run(["cert-sync", "--user", CERT], check=True, capture_output=True)
