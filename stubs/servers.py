@@ -54,8 +54,7 @@ class Handler(BaseHTTPRequestHandler):
         return host.lower(), unquote(url.path)
 
     def do_CONNECT(self):
-        host, _, port = self.path.rpartition(":")
-        if port != "443":
+        if self.path.rpartition(":")[2] != "443":
             self.answer(502)
             self.close_connection = True
             return
@@ -71,11 +70,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
-        host, path = self.target()
-        https = isinstance(self.connection, ssl.SSLSocket)
-        if path != "/mop/patch":
+        if self.target()[1] != "/mop/patch":
             return self.answer(404)
-        if self.server.fail_patch or (self.server.fail_http_patch and not https):
+        if self.server.fail_patch or (self.server.fail_http_patch and not isinstance(self.connection, ssl.SSLSocket)):
             return self.answer(500)
         locale = next(r.get("component") for r in ElementTree.fromstring(body).iter("record") if r.get("program") == "WoW")
         manifests = sorted(glob.glob("**/wow-*-*.mfil", root_dir=self.server.cdn, recursive=True))
@@ -105,8 +102,6 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(404)
         size = os.path.getsize(file)
         start = int((re.match(r"bytes=(\d+)-$", self.headers.get("Range", "")) or [0, 0])[1])
-        if start >= size and start > 0:
-            return self.answer(416, headers=[("Content-Range", "bytes */%d" % size)])
         self.send_response(206 if start else 200)
         if start:
             self.send_header("Content-Range", "bytes %d-%d/%d" % (start, size - 1, size))
@@ -134,14 +129,12 @@ class Servers(ThreadingHTTPServer):
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("game", nargs="?", help="the game folder (a new empty one by default)")
-    parser.add_argument("--cdn", default=os.path.join(HERE, "cdn"))
-    parser.add_argument("--client", default=os.path.join(HERE, "client"))
     parser.add_argument("--fail-http-patch", action="store_true", help="fail plain-HTTP patch requests")
     parser.add_argument("--fail-patch", action="store_true", help="fail every patch request")
     options, args = parser.parse_known_args()
     trust()
     game = options.game or tempfile.mkdtemp(prefix="game-")
     os.makedirs(game, exist_ok=True)
-    servers = Servers(options.cdn, options.client, options.fail_http_patch, options.fail_patch)
+    servers = Servers(os.path.join(HERE, "cdn"), os.path.join(HERE, "client"), options.fail_http_patch, options.fail_patch)
     print("Game folder: " + game)
     sys.exit(subprocess.call(["mono", os.path.abspath(PROGRAM)] + args, cwd=game, env=dict(os.environ, http_proxy=servers.proxy)))
