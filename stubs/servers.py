@@ -60,10 +60,8 @@ class Handler(BaseHTTPRequestHandler):
             return
         self.send_response(200)
         self.end_headers()
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(CERT, KEY)
         try:
-            Handler(context.wrap_socket(self.connection, server_side=True), self.client_address, self.server)
+            Handler(self.server.tls.wrap_socket(self.connection, server_side=True), self.client_address, self.server)
         except (ssl.SSLError, OSError):
             pass
         self.close_connection = True
@@ -119,6 +117,8 @@ class Servers(ThreadingHTTPServer):
         super().__init__(("127.0.0.1", 0), Handler)
         self.cdn, self.client = os.path.abspath(cdn), os.path.abspath(client)
         self.fail_http_patch, self.fail_patch = fail_http_patch, fail_patch
+        self.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        self.tls.load_cert_chain(CERT, KEY)
         threading.Thread(target=self.serve_forever, daemon=True).start()
 
     @property

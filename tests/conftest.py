@@ -29,19 +29,19 @@ def stand_in():
         server.server_close()
 
 
+def write(path, data):
+    path.parent.mkdir(parents=True, exist_ok=True)
+    path.write_bytes(data)
+
+
 def make_cdn(root, archives, manifest=None, base="cdn.direct", build="18500"):
     """A CDN folder: a config naming base, the archives under it, and a manifest that lists them with their sizes."""
     for name, data in archives.items():
-        os.makedirs(os.path.dirname(os.path.join(root, base, name)), exist_ok=True)
-        with open(os.path.join(root, base, name), "wb") as f:
-            f.write(data)
-    os.makedirs(os.path.join(root, base), exist_ok=True)
-    with open(os.path.join(root, "cdns.xml"), "w") as f:
-        f.write('<cdns><server id="twinwind" url="http://cdn.game-realm.example/%s/" /></cdns>' % base)
+        write(root / base / name, data)
+    write(root / "cdns.xml", b'<cdns><server id="twinwind" url="http://cdn.game-realm.example/%s/" /></cdns>' % base.encode())
     if manifest is None:
         manifest = "".join("file=%s\n\tname=%s\n\tsize=%d\n" % (name, name, len(data)) for name, data in archives.items())
-    with open(os.path.join(root, base, "wow-%s-%s.mfil" % (build, HASH)), "w") as f:
-        f.write(manifest)
+    write(root / base / ("wow-%s-%s.mfil" % (build, HASH)), manifest.encode())
     return root
 
 

@@ -1,15 +1,10 @@
 import os, re, shutil, subprocess
 from pathlib import Path
-from conftest import ENTER_PROMPT, EXIT_PROMPT, HASH, STUBS, make_cdn, spawn, finish, run
+from conftest import ENTER_PROMPT, EXIT_PROMPT, HASH, STUBS, make_cdn, spawn, finish, run, write
 
 # the subfolder that the program installs into, as Program.cs names it
 GAME_FOLDER = re.search(r'"([^"]+ 5\.4\.8)"', Path(STUBS, "..", "src", "Program.cs").read_text()).group(1)
 DEFAULT_MANIFEST = "wow-18414-A2AAAC6E7BB66AF6FB26EB05A6792871.mfil"
-
-
-def write(path, data):
-    path.parent.mkdir(parents=True, exist_ok=True)
-    path.write_bytes(data)
 
 
 def existing_game(folder):
