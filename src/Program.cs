@@ -289,13 +289,13 @@ namespace GalsaNia
                                 var entryFileAbs = Path.GetFullPath(entryFile);
                                 var baseDirAbs = Path.GetFullPath(baseDir);
                                 if (!entryFileAbs.StartsWith(baseDirAbs + Path.DirectorySeparatorChar) ||
-                                    File.Exists(entryFile)) continue;
+                                    (File.Exists(entryFile) && new FileInfo(entryFile).Length == entry.Length)) continue;
                                 Console.Write("Extracting file ");
                                 Console.ForegroundColor = ConsoleColor.Cyan;
                                 Console.WriteLine(rawFileName + "...");
                                 Console.ForegroundColor = ConsoleColor.White;
                                 Directory.CreateDirectory(Path.GetDirectoryName(entryFile));
-                                entry.ExtractToFile(entryFile);
+                                entry.ExtractToFile(entryFile, true);
                             }
                         }
                         #endregion
@@ -690,7 +690,7 @@ namespace GalsaNia
                     }
                     try
                     {
-                        FlashWindow(Process.GetCurrentProcess().MainWindowHandle, false);
+                        FlashWindow(Process.GetCurrentProcess().MainWindowHandle, true);
                     }
                     catch { }
 
