@@ -96,7 +96,7 @@ class Handler(BaseHTTPRequestHandler):
                         archive.write(full, os.path.relpath(full, self.server.client))
             return self.answer(200, data.getvalue(), [("Content-Type", "application/zip")])
         file = os.path.normpath(os.path.join(self.server.cdn, path.lstrip("/")))
-        if not file.startswith(os.path.abspath(self.server.cdn) + os.sep) or not os.path.isfile(file):
+        if not file.startswith(self.server.cdn + os.sep) or not os.path.isfile(file):
             return self.answer(404)
         size = os.path.getsize(file)
         start = int((re.match(r"bytes=(\d+)-$", self.headers.get("Range", "")) or [0, 0])[1])
