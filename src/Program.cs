@@ -382,9 +382,9 @@ namespace GalsaNia
                                 && record != null
                                 && record.Value.Trim().Split(';') is var recordParts
                                 && recordParts.Length >= 4
-                                && $"wow-{recordParts[3]}-{recordParts[2]}.mfil" is var manifest0)
+                                && $"wow-{recordParts[3]}-{recordParts[2]}.mfil" is var recordManifest)
                             {
-                                manifest = manifest0;
+                                manifest = recordManifest;
                                 var cdnUrl = recordParts[0];
                                 if(patchUrl.StartsWith("https:"))
                                     cdnUrl = combineUri(cdnUrl, @"https://");
@@ -456,9 +456,9 @@ namespace GalsaNia
                             {
                                 if (relativeName != null)
                                 {
-                                    var wow0 = findWowProcess();
-                                    if (wow0 != null)
-                                        throw new Exception($"{wow0.ProcessName} (PID {wow0.Id}) was launched!");
+                                    var launchedWow = findWowProcess();
+                                    if (launchedWow != null)
+                                        throw new Exception($"{launchedWow.ProcessName} (PID {launchedWow.Id}) was launched!");
 
                                     if (lastName == null
                                         || !Path.GetExtension(lastName).Equals(".mpq", StringComparison.OrdinalIgnoreCase)
